@@ -94,10 +94,11 @@ namespace WebSrv
             if (Directory.Exists(path))
             {
                 //查找主页
-                foreach (string page in SrvInfo.defaultpage.Split('\n'))
+                foreach (string line in SrvInfo.defaultpage.Split('\n'))
                 {
-                    string pagePath = Path.Combine(path, page.Trim());
-                    if (page.Trim().Length > 0 && File.Exists(pagePath))
+                    string page = line.Trim();
+                    string pagePath = Path.Combine(path, page);
+                    if (page.Length > 0 && File.Exists(pagePath))
                     {
                         return SendFile(ns, pagePath);
                     }
