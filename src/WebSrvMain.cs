@@ -312,7 +312,7 @@ namespace WebSrv
                     // Each address is paired with every port, so 2 host addresses plus loopback
                     // with 2 ports gives 6 listeners.
                     TcpListener tmpListeners = new TcpListener(IPAddress.Parse(Ip), port);
-                    if (!Listteners.Contains(tmpListeners))
+                    if (!Listteners.Exists(l => l.LocalEndpoint.Equals(tmpListeners.LocalEndpoint)))
                     {
                         Listteners.Add(tmpListeners);
                     }

@@ -532,8 +532,8 @@ namespace WebSrv
             //初始化主页
             string __startPage = GetPrivateProfileString("set", "homepage");
             // The home page list is stored on a single INI line with each newline written as a
-            // literal \n. This reverses that encoding.
-            __startPage = __startPage.Replace(@"\n", "\n");
+            // literal \n. This reverses that encoding, with the line break a TextBox shows.
+            __startPage = __startPage.Replace(@"\n", "\r\n");
             if (string.IsNullOrEmpty(__startPage))
             {
                 __startPage = @"index.htm";
@@ -607,9 +607,10 @@ namespace WebSrv
         /// </summary>
         private bool  InitMenusByFiles(ToolStripItemCollection menuitems,List<string> __ips)
         {
-            // Rebuilding is skipped when the item count already matches. An address that changes
-            // while the count stays the same is therefore not picked up.
-            if (__ips.Count == menuitems.Count)
+            // Rebuilding is skipped when the menu already holds one address item (with a Tag) per
+            // listener, so a design-time placeholder is always replaced. An address that changes
+            // while the count stays the same is not picked up.
+            if (__ips.Count == menuitems.Count && menuitems[0].Tag != null)
             {
                 return false;
             }
@@ -668,9 +669,9 @@ namespace WebSrv
             int __port = 8011;
             try
             {
-                // ToInt16 accepts only -32768 to 32767. Larger port numbers or non-numeric text
-                // throw, and the catch reports a port error.
-                __port = System.Convert.ToInt16(this.txtPort.Text);
+                // ToUInt16 accepts only 0 to 65535. Negative or larger port numbers or non-numeric
+                // text throw, and the catch reports a port error.
+                __port = System.Convert.ToUInt16(this.txtPort.Text);
                 // Settings are saved only after the port parses. A bad port leaves the INI
                 // untouched.
                 WritePrivateProfileString("set", "port", this.txtPort.Text);
@@ -764,6 +765,7 @@ namespace WebSrv
                     // value through WritePromptToINI.
                     frmTryIconMsg dlg = new frmTryIconMsg(this);
                     dlg.ShowDialog(this);
+                    dlg.Dispose();
                 }
             }
             else

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using WebSrv;
@@ -65,6 +67,28 @@ namespace WebSrv.Tests
 
                 menuWarning.PerformClick();
                 Assert.Equal("1", frmMain.GetPrivateProfileString("set", "Prompt"));
+            }
+        }
+
+        [Fact]
+        public void BrowseMenuListsTheAddressOfTheOnlyListener()
+        {
+            WebSrvMain.Listteners.Add(new TcpListener(IPAddress.Loopback, 8011));
+            try
+            {
+                using (frmMain form = new frmMain())
+                {
+                    form.Show();
+                    ((Button)form.Controls["btnBrowMore"]).PerformClick();
+                    ContextMenuStrip menu = (ContextMenuStrip)typeof(frmMain)
+                        .GetField("contextMenuStrip3", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+                    Assert.Equal("http://127.0.0.1:8011/", menu.Items.Cast<ToolStripItem>().Single().Tag);
+                }
+            }
+            finally
+            {
+                WebSrvMain.Listteners.Clear();
             }
         }
 
