@@ -176,7 +176,7 @@ namespace WebSrv
 
         private static void WriteLog(string line)
         {
-            string _filename = RequestProcessor.GetDataFloder() + @"\WebSrv.log";
+            string _filename = RequestProcessor.GetDataFolder() + @"\WebSrv.log";
             _filename = _filename.Replace(@"\\", @"\");
             lock (m_LogLock)
             {

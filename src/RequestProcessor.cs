@@ -9,7 +9,7 @@ namespace WebSrv
         /// Get the data folder, the folder that holds WebSrv.exe. WebSrv.ini and WebSrv.log live
         /// there.
         /// </summary>
-        public static string GetDataFloder()
+        public static string GetDataFolder()
         {
             return Path.GetDirectoryName(typeof(RequestProcessor).Assembly.Location);
         }

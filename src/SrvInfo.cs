@@ -21,7 +21,7 @@ namespace WebSrv
         {
             if (wwwroot.StartsWith(@"\"))
             {
-                return Path.Combine(RequestProcessor.GetDataFloder(), wwwroot.Substring(1));
+                return Path.Combine(RequestProcessor.GetDataFolder(), wwwroot.Substring(1));
             }
             return wwwroot;
         }

@@ -14,7 +14,7 @@ namespace WebSrv
         /// <summary>
         /// Listeners the server accepts connections on
         /// </summary>
-        public static readonly List<TcpListener> Listteners = new List<TcpListener>();
+        public static readonly List<TcpListener> Listeners = new List<TcpListener>();
 
         /// <summary>
         /// Create global instance and initialise it
@@ -38,7 +38,7 @@ namespace WebSrv
         /// Get the IP addresses of this computer
         /// </summary>
         /// <returns>return All ip list</returns>
-        static List<string> GetaAllIP()
+        static List<string> GetAllIP()
         {
             List<string> ipList = new List<string>();
             try
@@ -250,18 +250,18 @@ namespace WebSrv
         /// </summary>
         public static void StopServer()
         {
-            if (Listteners != null)
+            if (Listeners != null)
             {
-                if (Listteners.Count > 0)
+                if (Listeners.Count > 0)
                 {
                     // The loop walks backwards so that removing an entry does not shift the
                     // indices still to be visited.
-                    for (int i = Listteners.Count - 1; i >= 0; i--)
+                    for (int i = Listeners.Count - 1; i >= 0; i--)
                     {
-                        Listteners[i].Stop();
-                        Listteners.Remove(Listteners[i]);
+                        Listeners[i].Stop();
+                        Listeners.Remove(Listeners[i]);
                     }
-                    Listteners.Clear();
+                    Listeners.Clear();
                 }
             }
         }
@@ -299,7 +299,7 @@ namespace WebSrv
                 p[0] = 8011;
                 ports = p;
             }
-            List<string> alllocalip = GetaAllIP();
+            List<string> alllocalip = GetAllIP();
             // Loopback is added after the host's own addresses so local clients can always
             // connect. AllIP holds this same set of addresses.
             alllocalip.Add("127.0.0.1");
@@ -312,16 +312,16 @@ namespace WebSrv
                     // Each address is paired with every port, so 2 host addresses plus loopback
                     // with 2 ports gives 6 listeners.
                     TcpListener tmpListeners = new TcpListener(IPAddress.Parse(Ip), port);
-                    if (!Listteners.Exists(l => l.LocalEndpoint.Equals(tmpListeners.LocalEndpoint)))
+                    if (!Listeners.Exists(l => l.LocalEndpoint.Equals(tmpListeners.LocalEndpoint)))
                     {
-                        Listteners.Add(tmpListeners);
+                        Listeners.Add(tmpListeners);
                     }
                 }
             }
 
             // This call blocks in the polling loop until the listener list is emptied or an error
             // occurs.
-            StartServer(Listteners);
+            StartServer(Listeners);
         }
     }
 }

@@ -471,8 +471,8 @@ namespace WebSrv
         {
             // If the data folder already ends with a backslash, the concatenation produces a
             // doubled separator, which the Replace then collapses.
-            string __dataFloder = RequestProcessor.GetDataFloder();
-            string iniFilePath = __dataFloder + @"\WebSrv.ini";
+            string __dataFolder = RequestProcessor.GetDataFolder();
+            string iniFilePath = __dataFolder + @"\WebSrv.ini";
             iniFilePath = iniFilePath.Replace(@"\\", @"\");
             WritePrivateProfileString(section, key, value, iniFilePath);
         }
@@ -485,8 +485,8 @@ namespace WebSrv
         /// <returns>值、未读取到默认为空</returns>
         public static string GetPrivateProfileString(string section, string key)
         {
-            string __dataFloder = RequestProcessor.GetDataFloder();
-            string iniFilePath = __dataFloder + @"\WebSrv.ini";
+            string __dataFolder = RequestProcessor.GetDataFolder();
+            string iniFilePath = __dataFolder + @"\WebSrv.ini";
             iniFilePath = iniFilePath.Replace(@"\\", @"\");
             // Values longer than the 1023 characters this buffer can hold come back truncated. A
             // missing key returns an empty string.
@@ -576,7 +576,7 @@ namespace WebSrv
         {
             List<string> __ips = new List<string>();
 
-            foreach (TcpListener _tmp in WebSrvMain.Listteners)
+            foreach (TcpListener _tmp in WebSrvMain.Listeners)
             {
                 __ips.Add(_tmp.LocalEndpoint.ToString());
             }
@@ -628,7 +628,7 @@ namespace WebSrv
                 if (menuitem == null)
                 {
                     menuitem = new ToolStripMenuItem();
-                    menuitem.Click += new EventHandler(menuUrlOpend_Click);
+                    menuitem.Click += new EventHandler(menuUrlOpen_Click);
                     menuitem.Tag = _filename;
                     menuitem.Text = _filename;
                     __items.Insert(0, menuitem);
@@ -651,7 +651,7 @@ namespace WebSrv
         /// <summary>
         /// 点击菜单打开页面
         /// </summary>
-        void menuUrlOpend_Click(object sender, EventArgs e)
+        void menuUrlOpen_Click(object sender, EventArgs e)
         {
             if (!this.__busy)
             {
@@ -863,7 +863,7 @@ namespace WebSrv
         {
             // The log sits beside WebSrv.ini in the data folder. The same backslash collapse is
             // applied here.
-            string _filename = RequestProcessor.GetDataFloder() + @"\WebSrv.log";
+            string _filename = RequestProcessor.GetDataFolder() + @"\WebSrv.log";
             _filename = _filename.Replace(@"\\", @"\");
             if (!File.Exists(_filename))
             {
@@ -887,7 +887,7 @@ namespace WebSrv
         private void tsmiOpenDir3_Click(object sender, EventArgs e)
         {
             //获取数据根目录
-            string _dostr = RequestProcessor.GetDataFloder();
+            string _dostr = RequestProcessor.GetDataFolder();
             Process.Start(_dostr);
            
         }

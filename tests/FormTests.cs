@@ -14,7 +14,7 @@ namespace WebSrv.Tests
     {
         public FormTests()
         {
-            File.Delete(Path.Combine(RequestProcessor.GetDataFloder(), "WebSrv.ini"));
+            File.Delete(Path.Combine(RequestProcessor.GetDataFolder(), "WebSrv.ini"));
         }
 
         [Fact]
@@ -73,7 +73,7 @@ namespace WebSrv.Tests
         [Fact]
         public void BrowseMenuListsTheAddressOfTheOnlyListener()
         {
-            WebSrvMain.Listteners.Add(new TcpListener(IPAddress.Loopback, 8011));
+            WebSrvMain.Listeners.Add(new TcpListener(IPAddress.Loopback, 8011));
             try
             {
                 using (frmMain form = new frmMain())
@@ -88,7 +88,7 @@ namespace WebSrv.Tests
             }
             finally
             {
-                WebSrvMain.Listteners.Clear();
+                WebSrvMain.Listeners.Clear();
             }
         }
 

@@ -41,7 +41,7 @@ namespace WebSrv.Tests
             ServerThread.IsBackground = true;
             ServerThread.Start();
             ready.WaitOne();
-            for (int i = 0; i < 100 && WebSrvMain.Listteners.Count == 0; i++)
+            for (int i = 0; i < 100 && WebSrvMain.Listeners.Count == 0; i++)
             {
                 Thread.Sleep(50);
             }
@@ -79,8 +79,8 @@ namespace WebSrv.Tests
 
     public class ServerTests : IDisposable
     {
-        private readonly string m_Root = Path.Combine(RequestProcessor.GetDataFloder(), "wwwtest");
-        private readonly string m_Log = Path.Combine(RequestProcessor.GetDataFloder(), "WebSrv.log");
+        private readonly string m_Root = Path.Combine(RequestProcessor.GetDataFolder(), "wwwtest");
+        private readonly string m_Log = Path.Combine(RequestProcessor.GetDataFolder(), "WebSrv.log");
         private readonly RunningServer m_Server;
 
         public ServerTests()
@@ -173,7 +173,7 @@ namespace WebSrv.Tests
             Assert.EndsWith("hello", m_Server.Get("/sub%20dir/a%20b.txt"));
 
             Assert.True(m_Server.Stop());
-            Assert.Empty(WebSrvMain.Listteners);
+            Assert.Empty(WebSrvMain.Listeners);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", m_Server.Port));
         }
     }
