@@ -189,9 +189,9 @@ namespace WebSrv
         internal static string strGMTDateTime()
         {
             // Works in UTC so the "GMT" suffix is accurate whatever the local time zone is.
-            DateTime currentUSTime = DateTime.Now.ToUniversalTime();
+            DateTime currentUTCTime = DateTime.Now.ToUniversalTime();
             string sMonth;
-            switch (currentUSTime.Month)
+            switch (currentUTCTime.Month)
             {
                 case 1:
                     sMonth = "Jan";
@@ -236,11 +236,11 @@ namespace WebSrv
             // The first three letters of the English day name are used, for example "Wednesday"
             // becomes "Wed". Day, hour, minute and second are not zero-padded, so 09:05:07 is
             // written as "9:5:7".
-            return currentUSTime.DayOfWeek.ToString().Substring(0, 3) + ", "
-                + currentUSTime.Day + " "
-                + sMonth + " " + currentUSTime.Year.ToString()
-                + " " + currentUSTime.Hour + ":"
-                + currentUSTime.Minute + ":" + currentUSTime.Second + " GMT";
+            return currentUTCTime.DayOfWeek.ToString().Substring(0, 3) + ", "
+                + currentUTCTime.Day + " "
+                + sMonth + " " + currentUTCTime.Year.ToString()
+                + " " + currentUTCTime.Hour + ":"
+                + currentUTCTime.Minute + ":" + currentUTCTime.Second + " GMT";
 
         }
 
@@ -311,10 +311,10 @@ namespace WebSrv
                 {
                     // Each address is paired with every port, so 2 host addresses plus loopback
                     // with 2 ports gives 6 listeners.
-                    TcpListener tmpListeners = new TcpListener(IPAddress.Parse(Ip), port);
-                    if (!Listeners.Exists(l => l.LocalEndpoint.Equals(tmpListeners.LocalEndpoint)))
+                    TcpListener newListener = new TcpListener(IPAddress.Parse(Ip), port);
+                    if (!Listeners.Exists(l => l.LocalEndpoint.Equals(newListener.LocalEndpoint)))
                     {
-                        Listeners.Add(tmpListeners);
+                        Listeners.Add(newListener);
                     }
                 }
             }

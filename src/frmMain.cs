@@ -552,13 +552,13 @@ namespace WebSrv
             this.menuWarning.Checked = this.__prompt;
 
             //初始化是否允许浏览
-            string _braw = GetPrivateProfileString("set", "EnableBrowse");
-            if (string.IsNullOrEmpty(_braw))
+            string _browse = GetPrivateProfileString("set", "EnableBrowse");
+            if (string.IsNullOrEmpty(_browse))
             {
-                _braw = @"1";
+                _browse = @"1";
             }
 
-            this.chkBrowse.Checked = _braw == "1"; //如果为1则允许浏览目录
+            this.chkBrowse.Checked = _browse == "1"; //如果为1则允许浏览目录
 
             //初始化是否记录日志
             string _log = GetPrivateProfileString("set", "WriteLog");
@@ -576,9 +576,9 @@ namespace WebSrv
         {
             List<string> __ips = new List<string>();
 
-            foreach (TcpListener _tmp in WebSrvMain.Listeners)
+            foreach (TcpListener _listener in WebSrvMain.Listeners)
             {
-                __ips.Add(_tmp.LocalEndpoint.ToString());
+                __ips.Add(_listener.LocalEndpoint.ToString());
             }
 
             // With no listeners there are no addresses to show, so the menus keep whatever items
@@ -589,23 +589,23 @@ namespace WebSrv
             }
 
             //菜单1
-            if (!this.InitMenusByFiles(this.menuBrowOnline3.DropDownItems,__ips))
+            if (!this.InitMenusByIPs(this.menuBrowOnline3.DropDownItems,__ips))
             {
                 return;
             }
 
             //菜单2
-            this.InitMenusByFiles(this.contextMenuStrip3.Items, __ips);
+            this.InitMenusByIPs(this.contextMenuStrip3.Items, __ips);
 
             //菜单3
-            this.InitMenusByFiles(this.menuBrowOnline1.DropDownItems, __ips);
+            this.InitMenusByIPs(this.menuBrowOnline1.DropDownItems, __ips);
 
         }
 
         /// <summary>
         /// 添加菜单项
         /// </summary>
-        private bool  InitMenusByFiles(ToolStripItemCollection menuitems,List<string> __ips)
+        private bool  InitMenusByIPs(ToolStripItemCollection menuitems,List<string> __ips)
         {
             // Rebuilding is skipped when the menu already holds one address item (with a Tag) per
             // listener, so a design-time placeholder is always replaced. An address that changes
@@ -623,14 +623,14 @@ namespace WebSrv
             // order as __ips.
             for (int _i = _count-1; _i >= 0; _i--)
             {
-                string _filename = "http://" + __ips[_i] + "/";
+                string _url = "http://" + __ips[_i] + "/";
                 ToolStripMenuItem menuitem = null;
                 if (menuitem == null)
                 {
                     menuitem = new ToolStripMenuItem();
                     menuitem.Click += new EventHandler(menuUrlOpen_Click);
-                    menuitem.Tag = _filename;
-                    menuitem.Text = _filename;
+                    menuitem.Tag = _url;
+                    menuitem.Text = _url;
                     __items.Insert(0, menuitem);
                 }
                 else
