@@ -1,6 +1,5 @@
 using System;
 using Swf = System.Windows.Forms;
-using WF = System.Windows.Forms;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Net;
@@ -125,12 +124,9 @@ namespace WebSrv
                     // The worker receives the listener, not an accepted socket, so the worker
                     // thread takes the pending connection itself.
                     cst.tcpl = tcpl;
-                    ThreadStart ts = new
-                        ThreadStart(cst.HandleThread);
-
                     // i only advances when a connection is handed off, so thread names count
                     // handed-off connections: "0", "1", "2", and so on.
-                    Thread t = new Thread(ts); t.Name = (i++).ToString();
+                    Thread t = new Thread(new ThreadStart(cst.HandleThread)); t.Name = (i++).ToString();
                     t.Start();
                 }
             }
@@ -143,7 +139,7 @@ namespace WebSrv
                 // Display an error if it is most likely 
                 // there is already one server running
 
-                if (se.ErrorCode == 10048)
+                if (se.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     Swf.MessageBox.Show("Connection to this port failed.  There is another server is listening on this port.", "Simple web server");
                 }
@@ -175,9 +171,7 @@ namespace WebSrv
         private static void StartServer(TcpListener listener)
         {
             // Wraps a single listener in a list so it goes through the same start and poll path.
-            List<TcpListener> ls = new List<TcpListener>();
-            ls.Add(listener);
-            StartServer(ls);
+            StartServer(new List<TcpListener> { listener });
 
 
         }
@@ -281,9 +275,7 @@ namespace WebSrv
         /// <param name="port">Listening port</param>
         public static void InitServer(int port)
         {
-            int[] p = new int[1];
-            p[0] = port;
-            InitServer(p);
+            InitServer(new int[] { port });
         }
 
         /// <summary>
@@ -295,9 +287,7 @@ namespace WebSrv
             // A null port list falls back to 8011, the same port as the parameterless InitServer.
             if (ports == null)
             {
-                int[] p = new int[1];
-                p[0] = 8011;
-                ports = p;
+                ports = new int[] { 8011 };
             }
             List<string> alllocalip = GetAllIP();
             // Loopback is added after the host's own addresses so local clients can always

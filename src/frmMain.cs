@@ -471,8 +471,7 @@ namespace WebSrv
         {
             // If the data folder already ends with a backslash, the concatenation produces a
             // doubled separator, which the Replace then collapses.
-            string __dataFolder = RequestProcessor.GetDataFolder();
-            string iniFilePath = __dataFolder + @"\WebSrv.ini";
+            string iniFilePath = RequestProcessor.GetDataFolder() + @"\WebSrv.ini";
             iniFilePath = iniFilePath.Replace(@"\\", @"\");
             WritePrivateProfileString(section, key, value, iniFilePath);
         }
@@ -485,8 +484,7 @@ namespace WebSrv
         /// <returns>值、未读取到默认为空</returns>
         public static string GetPrivateProfileString(string section, string key)
         {
-            string __dataFolder = RequestProcessor.GetDataFolder();
-            string iniFilePath = __dataFolder + @"\WebSrv.ini";
+            string iniFilePath = RequestProcessor.GetDataFolder() + @"\WebSrv.ini";
             iniFilePath = iniFilePath.Replace(@"\\", @"\");
             // Values longer than the 1023 characters this buffer can hold come back truncated. A
             // missing key returns an empty string.
@@ -887,8 +885,7 @@ namespace WebSrv
         private void tsmiOpenDir3_Click(object sender, EventArgs e)
         {
             //获取数据根目录
-            string _dostr = RequestProcessor.GetDataFolder();
-            Process.Start(_dostr);
+            Process.Start(RequestProcessor.GetDataFolder());
            
         }
     }
